@@ -86,7 +86,7 @@ namespace SpellBrigadeTrinkets.Game
 		}
 
 		/// <summary>Tests: what the badges would show: kind, label, seconds left.</summary>
-		public static List<(TrinketKind Kind, string Label, float Left)> Counters()
+		public static List<(TrinketKind Shown, string Text, float Left)> Counters()
 		{
 			List<(TrinketKind, string, float)> all = new List<(TrinketKind, string, float)>();
 			float now = Time.time;

@@ -108,7 +108,7 @@ internal static class EffectBindings
         // list stays empty and this runs again on every pass.
         if (Needed.Count == 0)
             foreach (var d in Trinkets.All)
-                if (d.Effect == TrinketEffect.GrantStat &&
+                if (d.Effect == TrinketEffect.TimedStat &&
                     Enum.TryParse<StatType>(d.Stat, out var s) && !Needed.Contains(s))
                     Needed.Add(s);
 

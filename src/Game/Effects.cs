@@ -86,6 +86,58 @@ internal static class Effects
         }
     }
 
+    /// <summary>
+    /// Gives this client's wizard a lasting trinket: rerolls kept for the rest of
+    /// the mission, gold, or Gamble pulls. Each client applies its own.
+    /// </summary>
+    public static void ApplyPermanentLocal(TrinketKind kind, float amount, float now)
+    {
+        var def = Trinkets.Of(kind);
+        var body = Players.Local?.Body;
+        if (body == null) return;
+        try
+        {
+            string gained;
+            if (kind == TrinketKind.JackpotCoin)
+            {
+                // A pull that Arcane Row does not take (not installed, or no Gamble)
+                // is paid out as 40 gold instead.
+                int pulls = 0, gold = 0;
+                for (var i = 0; i < Mathf.RoundToInt(amount); i++)
+                    if (GambleLink.AddPull(now)) pulls++;
+                    else gold += 40;
+                if (gold > 0) body.GetComponent<GameplayPlayer>().AddGold(gold);
+                gained = $"{pulls} Gamble pull(s) and {gold} gold";
+            }
+            else if (Enum.TryParse<StatType>(def.Stat, out var stat))
+            {
+                var stats = body.GetComponent<PlayerStats>();
+                // A new mission brings new stats, and the modifiers of the last one go with it.
+                if (_permanentOwner != stats)
+                {
+                    Permanent.Clear();
+                    _permanentOwner = stats;
+                }
+                var modifier = new StaticStatModifier { StatType = stat, Value = amount };
+                stats.AddModifier(modifier);
+                Permanent.Add(modifier);
+                gained = string.Format(System.Globalization.CultureInfo.InvariantCulture, "{0:0.#} {1}", amount, stat);
+            }
+            else
+            {
+                body.GetComponent<GameplayPlayer>().AddGold(Mathf.RoundToInt(amount));
+                gained = Mathf.RoundToInt(amount) + " gold";
+            }
+
+            if (ModConfig.LogEffects.Value)
+                ModLog.Info($"{def.Name}: client {Net.LocalClientId(Net.Manager)}, {gained} for the rest of the mission.");
+        }
+        catch (Exception ex)
+        {
+            ModLog.ErrorThrottled("permanent-" + kind, ex, now, 10f);
+        }
+    }
+
     private static bool _loggedCheck;
 
     /// <summary>
@@ -97,8 +149,8 @@ internal static class Effects
         // Logs once per session.
         if (_loggedCheck || !ModConfig.LogEffects.Value) return;
         var def = Trinkets.Of(kind);
-        if (def.Effect != TrinketEffect.GrantStat) return;
-        // The latch is set only after the GrantStat check, so invincibility pickups do not use up
+        if (def.Effect != TrinketEffect.TimedStat) return;
+        // The latch is set only after the TimedStat check, so invincibility pickups do not use up
         // the single log line.
         _loggedCheck = true;
         ModLog.Info(string.Format(System.Globalization.CultureInfo.InvariantCulture,

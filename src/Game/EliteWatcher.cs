@@ -26,6 +26,57 @@ internal static class EliteWatcher
     /// </summary>
     public static void Reset() { Tracked.Clear(); EliteTypes.Clear(); _runPtr = IntPtr.Zero; _nextSweep = 0f; }
 
+    /// <summary>
+    /// At most every SweepSeconds: reads the elite types again when the run changed, then follows
+    /// every live elite and reports each one that died.
+    /// </summary>
+    public static void Sweep(float now)
+    {
+        if (now < _nextSweep) return;
+        _nextSweep = now + SweepSeconds;
+        _frame++;
+        var run = Singleton<RunManager>.Instance?.CurrentRunConfiguration;
+        if (run == null) return;
+        if (run.Pointer != _runPtr)
+        {
+            EliteTypes.Clear();
+            _runPtr = run.Pointer;
+            AddElites(run);
+        }
+        if (EliteTypes.Count == 0) return;
+
+        foreach (var enemy in UnityEngine.Object.FindObjectsOfType<Enemy>())
+        {
+            if (enemy == null || !EliteTypes.Contains((int)enemy.EnemyType)) continue;
+            var id = enemy.GetInstanceID();
+            if (!Tracked.TryGetValue(id, out var seen))
+                Tracked[id] = seen = new Seen { Enemy = enemy, Health = enemy.GetComponent<EnemyHealthContainer>() };
+            seen.Frame = _frame;
+            seen.Position = enemy.transform.position;
+            if (seen.Health == null) continue;
+            if (seen.Health.MaxHealth > 0f) seen.HealthFraction = seen.Health.CurrentHealth / seen.Health.MaxHealth;
+            if (seen.Health.CurrentHealth <= 0f) Report(seen);
+        }
+
+        // An elite gone since the last sweep died unseen if it had been hurt; one at
+        // full health was taken away by the game.
+        Gone.Clear();
+        foreach (var pair in Tracked)
+        {
+            if (pair.Value.Frame == _frame) continue;
+            if (pair.Value.HealthFraction < 1f) Report(pair.Value);
+            Gone.Add(pair.Key);
+        }
+        foreach (var id in Gone) Tracked.Remove(id);
+    }
+
+    private static void Report(Seen seen)
+    {
+        if (seen.Reported) return;
+        seen.Reported = true;
+        Killed?.Invoke(seen.Position);
+    }
+
     private sealed class Seen
     {
         public Vector3 Position;

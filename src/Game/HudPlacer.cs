@@ -69,7 +69,7 @@ internal static class HudPlacer
     /// The first thing already on screen that <paramref name="r"/> would land on, in the same
     /// terms <see cref="Place"/> dodges around, or null when it fits.
     /// </summary>
-    public static (string Name, Rect R)? Overlapping(Rect r)
+    public static (string Name, Rect Rect)? Overlapping(Rect r)
     {
         // This returns the first box in scan order, not a union like FirstHit.
         foreach (var b in Boxes)

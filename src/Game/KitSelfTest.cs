@@ -3,7 +3,6 @@ using System.Collections;
 using System.Collections.Generic;
 using System.Linq;
 using System.Reflection;
-using SpellBrigadeArena;
 using SpellBrigadeTrinkets.Core;
 using UnityEngine;
 

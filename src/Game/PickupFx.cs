@@ -80,7 +80,7 @@ internal static class PickupFx
         try
         {
             PlayerInfo info = Players.Find(client);
-            GameObject? body = info?.Body;
+            Transform? body = info?.Body;
             if (body == null) return false;
 
             PickupBuffEffectPlayer? p = Players.EffectPlayer(info!);

@@ -2,7 +2,6 @@ using System;
 using Il2CppInterop.Runtime.Attributes;
 using UnityEngine;
 using SpellBrigadeTrinkets.Core;
-using SpellBrigadeTrinkets.Integration;
 
 namespace SpellBrigadeTrinkets.Game
 {
