@@ -162,6 +162,11 @@ void State()
     Console.WriteLine(string.Format(inv, "== state at {0:0.00} s, wizard {1}{2} ==", Time.time, me, network == null ? " (solo)" : network.IsServer ? " (host)" : " (client)"));
     var lying = (System.Collections.IDictionary)typeof(HostDirector).GetField("Orbs", BindingFlags.NonPublic | BindingFlags.Static)!.GetValue(null)!;
     Console.WriteLine($"host lying: {lying.Count}{(HostDirector.Active ? "" : " (no mission under this host)")}");
+    foreach (var orb in lying.Values)
+    {
+        var info = (SpellBrigadeTrinkets.Core.OrbInfo)orb.GetType().GetField("Info")!.GetValue(orb)!;
+        Console.WriteLine($"  lying #{info.Id} {Name(info.Kind)} at {V(new Vector3(info.X, info.Y, info.Z))}");
+    }
     foreach (var o in ClientView.Orbs.Values)
         Console.WriteLine(string.Format(inv, "  orb #{0} {1} at {2}, seen {3:0.0} s", o.Info.Id, Name(o.Info.Kind), V(new Vector3(o.Info.X, o.Info.Y, o.Info.Z)), Time.time - o.BornGameTime));
     foreach (var b in ClientView.Buffs)
@@ -187,7 +192,7 @@ void Dump()
         var go = t.gameObject;
         var sprite = go.GetComponent<SpriteRenderer>();
         var image = go.GetComponent<Image>();
-        var look = sprite != null ? $" sprite {sprite.sprite?.name ?? "none"} colour {sprite.color}"
+        var look = sprite != null ? $" sprite {sprite.sprite?.name ?? "none"} colour {sprite.color}{(sprite.enabled ? "" : " (off)")}"
             : image != null ? $" image {image.sprite?.name ?? "none"} colour {image.color}{(image.enabled ? "" : " (off)")}" : "";
         Console.WriteLine($"{new string(' ', depth * 2)}{go.name}{(go.activeSelf ? "" : " (inactive)")} at {t.position} scale {t.lossyScale}{look}");
         for (var i = 0; i < t.childCount; i++) Print(t.GetChild(i), depth + 1);

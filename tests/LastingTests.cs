@@ -38,7 +38,7 @@ public class LastingTests : GameTest
         }
         finally { GambleApi.TakeGamble(0); }
 
-        // A new mission's wizard starts with no rerolls of the last one.
+        // In a new mission the rerolls land on the new wizard, who has none of the last one.
         Game.NewMission();
         Receive(Messages.Permanent(0, TrinketKind.LuckyClover, 2f));
         Assert.Equal(4f, Singleton<GameplayPlayerManager>.Instance.GetStatFor(0, StatType.Rerolls));

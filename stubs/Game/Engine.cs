@@ -32,8 +32,6 @@ namespace UnityEngine
             obj.OnDestroy();
         }
 
-        public static void DestroyImmediate(Object obj) => Destroy(obj);
-
         internal virtual void OnDestroy()
         {
             WasCollected = true;
@@ -246,12 +244,12 @@ namespace UnityEngine
         /// <summary>A copy of this component on another object; the fields are copied as they are.</summary>
         internal virtual Component CloneFor(GameObject owner)
         {
-            var copy = (Component)MemberwiseCloneWithPointer();
+            var copy = (Component)CopyFields();
             owner.AttachClone(copy);
             return copy;
         }
 
-        private object MemberwiseCloneWithPointer()
+        private object CopyFields()
         {
             var copy = (Component)Activator.CreateInstance(GetType(), true)!;
             for (var t = GetType(); t != typeof(Component); t = t.BaseType!)
@@ -327,8 +325,7 @@ namespace UnityEngine
         }
 
         public Vector3 lossyScale => _parent == null ? localScale : Vector3.Scale(_parent.lossyScale, localScale);
-        public Vector3 eulerAngles { get => rotation.eulerAngles; set => rotation = Quaternion.Euler(value); }
-        public Vector3 localEulerAngles { get => localRotation.eulerAngles; set => localRotation = Quaternion.Euler(value); }
+        public Vector3 eulerAngles => rotation.eulerAngles;
         public Vector3 forward => rotation * Vector3.forward;
         public Vector3 right => rotation * Vector3.right;
         public Vector3 up => rotation * Vector3.up;
@@ -346,7 +343,6 @@ namespace UnityEngine
             return new Vector3(v.x / localScale.x, v.y / localScale.y, v.z / localScale.z);
         }
 
-        public Vector3 TransformDirection(Vector3 d) => rotation * d;
         public Vector3 InverseTransformDirection(Vector3 d) => Quaternion.Inverse(rotation) * d;
 
         public void SetParent(Transform newParent) => SetParent(newParent, true);
@@ -418,7 +414,6 @@ namespace UnityEngine
         public static float unscaledDeltaTime { get; internal set; }
         public static float timeScale { get; set; } = 1f;
         public static int frameCount { get; internal set; }
-        public static float realtimeSinceStartup => unscaledTime;
     }
 
     public static class Resources
@@ -439,9 +434,6 @@ namespace UnityEngine
         /// <summary>Runs first in every frame (the network's receive, the keyboard).</summary>
         public static event Action EarlyUpdate;
 
-        /// <summary>Runs last in every frame, after every Update.</summary>
-        public static event Action LateUpdate;
-
         public static void Step(float seconds = 1f / Rate)
         {
             Time.frameCount++;
@@ -456,7 +448,6 @@ namespace UnityEngine
                 try { b.Call("Update"); }
                 catch (TargetInvocationException e) { Console.Error.WriteLine($"Exception in {b.GetType().Name}.Update: {e.InnerException}"); }
             }
-            LateUpdate?.Invoke();
         }
 
         /// <summary>As many frames as fit in these seconds.</summary>

@@ -67,7 +67,6 @@ public class PlayerStats : MonoBehaviour
     public bool IsInvulnerable => Time.time < InvulnerableUntil;
 
     public void AddModifier(StaticStatModifier modifier) => _modifiers.Add(modifier);
-    public void RemoveModifier(StaticStatModifier modifier) => _modifiers.Remove(modifier);
 
     internal void AddTimed(StatType stat, float percent, float seconds) => _timed.Add((stat, percent, Time.time + seconds));
 

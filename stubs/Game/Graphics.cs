@@ -73,7 +73,6 @@ namespace UnityEngine
 
         public Shader shader { get; set; }
         public int renderQueue { get; set; } = 2000;
-        public Texture mainTexture => GetTexture("_MainTex");
 
         public bool HasProperty(int id) => shader != null && shader.Properties.Contains(id);
         public bool HasProperty(string name) => HasProperty(Shader.PropertyToID(name));
@@ -111,13 +110,8 @@ namespace UnityEngine
 
         public Texture2D(int width, int height, TextureFormat textureFormat, bool mipChain)
         {
-            format = textureFormat;
             Resize(width, height);
         }
-
-        public TextureFormat format { get; }
-
-        public Color32 GetPixel32(int x, int y) => Pixels[y * width + x];
 
         /// <summary>Copies from the active render target (the screen when none is set).</summary>
         public void ReadPixels(Rect source, int destX, int destY)
@@ -254,7 +248,6 @@ namespace UnityEngine
     {
         public bool enabled { get; set; } = true;
         public Material sharedMaterial { get; set; }
-        public Material material { get => sharedMaterial; set => sharedMaterial = value; }
         public Rendering.ShadowCastingMode shadowCastingMode { get; set; } = Rendering.ShadowCastingMode.On;
         public bool receiveShadows { get; set; } = true;
         public int sortingOrder { get; set; }
@@ -277,7 +270,6 @@ namespace UnityEngine
     public class MeshFilter : Component
     {
         public Mesh sharedMesh { get; set; }
-        public Mesh mesh { get => sharedMesh; set => sharedMesh = value; }
     }
 
     public class MeshRenderer : Renderer

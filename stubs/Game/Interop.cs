@@ -26,8 +26,6 @@ namespace Il2CppInterop.Runtime.InteropTypes
 
         public T TryCast<T>() where T : Il2CppObjectBase => this as T;
 
-        public T Cast<T>() where T : Il2CppObjectBase => TryCast<T>() ?? throw new InvalidCastException(GetType().Name + " is no " + typeof(T).Name);
-
         /// <summary>A copy with a pointer of its own, for value types that leave or enter a list.</summary>
         internal Il2CppObjectBase Copy()
         {
@@ -143,8 +141,6 @@ namespace Il2CppSystem
     {
         public Type(System.Type type) { Underlying = type; }
         public System.Type Underlying { get; }
-        public string Name => Underlying.Name;
-        public string FullName => Underlying.FullName;
     }
 }
 
@@ -168,9 +164,6 @@ namespace Il2CppSystem.Collections.Generic
         }
 
         public void Add(T item) => _items.Add(In(item));
-        public void Clear() => _items.Clear();
-        public bool Remove(T item) => _items.Remove(item);
-        public void RemoveAt(int index) => _items.RemoveAt(index);
 
         private static T In(T item) => item is ValueType v ? (T)(object)v.Copy() : item;
 

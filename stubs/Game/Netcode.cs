@@ -63,7 +63,6 @@ namespace Unity.Netcode
     public class NetworkObject : MonoBehaviour
     {
         public ulong OwnerClientId { get; set; }
-        public bool IsOwner => NetworkManager.LocalId == OwnerClientId;
     }
 
     public class NetworkBehaviour : MonoBehaviour
@@ -71,7 +70,6 @@ namespace Unity.Netcode
         /// <summary>The client that owns it; the game sets it when it spawns the object.</summary>
         public ulong OwnerClientId { get; set; }
         public bool IsOwner => NetworkManager.LocalId == OwnerClientId;
-        public bool IsServer => NetworkManager.Singleton == null || NetworkManager.Singleton.IsServer;
     }
 
     public class CustomMessagingManager : Il2CppSystem.Object
@@ -84,7 +82,6 @@ namespace Unity.Netcode
         internal CustomMessagingManager(NetworkManager manager) { _manager = manager; }
 
         public void RegisterNamedMessageHandler(string name, HandleNamedMessageDelegate callback) => _handlers[name] = callback;
-        public void UnregisterNamedMessageHandler(string name) => _handlers.Remove(name);
 
         public void SendNamedMessage(string messageName, ulong clientId, FastBufferWriter messageStream, NetworkDelivery networkDelivery = NetworkDelivery.ReliableSequenced) =>
             _manager.Send(clientId, messageName, messageStream.ToArray());
@@ -115,8 +112,6 @@ namespace Unity.Netcode
 
         public bool IsListening { get; private set; }
         public bool IsServer { get; private set; }
-        public bool IsClient { get; private set; }
-        public bool IsHost => IsServer && IsClient;
         public ulong LocalClientId { get; private set; }
         public CustomMessagingManager CustomMessagingManager { get; private set; }
         public IReadOnlyCollection<ulong> ConnectedClientsIds { get { lock (_peers) return new List<ulong>(_peers.Keys); } }
@@ -164,7 +159,6 @@ namespace Unity.Netcode
         private void Begin(bool server, ulong id)
         {
             IsServer = server;
-            IsClient = true;
             LocalClientId = id;
             CustomMessagingManager = new CustomMessagingManager(this);
             IsListening = true;
