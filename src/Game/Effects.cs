@@ -121,7 +121,7 @@ internal static class Effects
                 var modifier = new StaticStatModifier { StatType = stat, Value = amount };
                 stats.AddModifier(modifier);
                 Permanent.Add(modifier);
-                gained = string.Format(System.Globalization.CultureInfo.InvariantCulture, "{0:0.#} {1}", amount, stat);
+                gained = string.Format(System.Globalization.CultureInfo.InvariantCulture, "{0:0.#} {1} for the rest of the mission", amount, stat);
             }
             else
             {
@@ -130,7 +130,7 @@ internal static class Effects
             }
 
             if (ModConfig.LogEffects.Value)
-                ModLog.Info($"{def.Name}: client {Net.LocalClientId(Net.Manager)}, {gained} for the rest of the mission.");
+                ModLog.Info($"{def.Name}: client {Net.LocalClientId(Net.Manager)} gets {gained}.");
         }
         catch (Exception ex)
         {

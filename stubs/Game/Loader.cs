@@ -124,6 +124,9 @@ namespace BepInEx.Configuration
         public abstract object BoxedValue { get; set; }
 
         internal object Accept(object value) => Description.AcceptableValues != null ? Description.AcceptableValues.Clamp(value) : value;
+
+        /// <summary>Takes the value the file holds, without saving.</summary>
+        internal abstract void Load(object value);
     }
 
     public sealed class ConfigEntry<T> : ConfigEntryBase
@@ -149,7 +152,7 @@ namespace BepInEx.Configuration
 
         public override object BoxedValue { get => Value; set => Value = (T)value; }
 
-        internal void Load(T value) => _value = (T)Accept(value);
+        internal override void Load(object value) => _value = (T)Accept(value);
     }
 
     /// <summary>
@@ -205,8 +208,7 @@ namespace BepInEx.Configuration
         private void LoadFromFile(ConfigEntryBase entry)
         {
             if (!_read.TryGetValue((entry.Section, entry.Key), out var text)) return;
-            try { entry.GetType().GetMethod("Load", BindingFlags.NonPublic | BindingFlags.Instance)!.Invoke(entry, new[] { Parse(text, entry.SettingType) }); }
-            catch (TargetInvocationException) { }
+            try { entry.Load(Parse(text, entry.SettingType)); }
             catch (FormatException) { }
             catch (OverflowException) { }
         }
