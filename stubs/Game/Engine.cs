@@ -177,12 +177,9 @@ namespace UnityEngine
         internal GameObject Clone(Transform parent)
         {
             var copy = new GameObject(name) { layer = layer, _active = _active };
-            var map = new Dictionary<Object, Object> { [this] = copy, [transform] = copy.transform };
+            var map = new Dictionary<Object, Object> { [this] = copy };
             CloneInto(copy, map);
             copy.transform.SetParent(parent, false);
-            copy.transform.localPosition = transform.localPosition;
-            copy.transform.localRotation = transform.localRotation;
-            copy.transform.localScale = transform.localScale;
             foreach (var c in copy.Components) c.Remap(map);
             foreach (var child in copy.transform.Children) foreach (var c in child.gameObject.GetComponentsInChildren<Component>(true)) c.Remap(map);
             return copy;
@@ -205,7 +202,6 @@ namespace UnityEngine
                 map[child.gameObject] = childCopy;
                 child.gameObject.CloneInto(childCopy, map);
                 childCopy.transform.SetParent(copy.transform, false);
-                child.CopyTo(childCopy.transform);
             }
         }
 
