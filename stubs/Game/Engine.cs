@@ -51,8 +51,6 @@ namespace UnityEngine
             return (T)(Object)copy;
         }
 
-        public static T Instantiate<T>(T original) where T : Object => Instantiate(original, null);
-
         /// <summary>Components on active objects, as Unity's search finds them.</summary>
         public static Il2CppReferenceArray<Object> FindObjectsOfType(Il2CppSystem.Type type) =>
             Live.Where(o => type.Underlying.IsInstanceOfType(o) && IsActive(o)).ToArray();
