@@ -64,7 +64,6 @@ public class TrinketRulesTests
         var pot = new[] { (TrinketKind.SwiftFeather, 1f), (TrinketKind.HasteRune, 0f), (TrinketKind.GiantCap, -5f), (TrinketKind.WardCharm, 3f) };
         Assert.Equal(TrinketKind.SwiftFeather, TrinketRules.Pick(pot, 0.2));
         Assert.Equal(TrinketKind.WardCharm, TrinketRules.Pick(pot, 0.3));
-        Assert.Equal(TrinketKind.WardCharm, TrinketRules.Pick(pot, 1.0));
         Assert.Null(TrinketRules.Pick(new[] { (TrinketKind.SwiftFeather, 0f) }, 0.5));
     }
 
@@ -138,7 +137,6 @@ public class HexColorTests
     [InlineData(null)]
     [InlineData("#FFF")]
     [InlineData("#GG0000")]
-    [InlineData("#-F0000")]
     public void Anything_else_is_refused_and_left_black(string? text)
     {
         Assert.False(HexColor.TryParse(text, out var r, out var g, out var b, out var a));

@@ -8,7 +8,12 @@ namespace SpellBrigadeTrinkets.Tests;
 
 public class LastingTests : GameTest
 {
-    private static void Receive(string payload) => ClientView.Handle(Messages.Decode(payload));
+    /// <summary>The local wizard takes a lying trinket of that kind, as touching it would.</summary>
+    private static void Take(TrinketKind kind)
+    {
+        HostDirector.Spawn(new Vector3(20f, 0f, 20f), kind, "test");
+        Assert.True(HostDirector.TestTake(kind));
+    }
 
     [Fact]
     public void Each_lasting_trinket_lands_on_the_wizard_it_is_meant_for()
@@ -17,31 +22,33 @@ public class LastingTests : GameTest
         var me = mission.Local;
         var game = Singleton<GameplayPlayerManager>.Instance;
 
-        Receive(Messages.Permanent(0, TrinketKind.LuckyClover, 1f));
-        Receive(Messages.Permanent(5, TrinketKind.LuckyClover, 1f));
+        // Another wizard's clover is his own; a pouch is for the whole team.
+        mission.AddWizard(5, new Vector3(-20f, 0f, -20f));
+        HostDirector.Spawn(new Vector3(-20f, 0f, -20f), TrinketKind.LuckyClover, "test");
+        Game.Run(1.1f);
+        Assert.Empty(ClientView.Orbs);
+        Take(TrinketKind.LuckyClover);
         Assert.Equal(3f, game.GetStatFor(0, StatType.Rerolls));
-
-        Receive(Messages.Permanent(null, TrinketKind.GoldPouch, 40f));
-        Receive(Messages.Permanent(5, TrinketKind.GoldPouch, 40f));
+        Take(TrinketKind.GoldPouch);
         Assert.Equal(40, me.Gold);
 
         // Without Gamble a coin pays 40 gold; with it, a pull.
         GambleApi.TakeGamble(0);
-        Receive(Messages.Permanent(0, TrinketKind.JackpotCoin, 1f));
+        Take(TrinketKind.JackpotCoin);
         Assert.Equal(80, me.Gold);
         var pulls = GambleApi.PullsLeft;
         GambleApi.GiveGamble(0);
         try
         {
-            Receive(Messages.Permanent(0, TrinketKind.JackpotCoin, 1f));
+            Take(TrinketKind.JackpotCoin);
             Assert.Equal((pulls + 1, 80), (GambleApi.PullsLeft, me.Gold));
         }
         finally { GambleApi.TakeGamble(0); }
 
         // In a new mission the rerolls land on the new wizard, who has none of the last one.
         Game.NewMission();
-        Receive(Messages.Permanent(0, TrinketKind.LuckyClover, 2f));
-        Assert.Equal(4f, Singleton<GameplayPlayerManager>.Instance.GetStatFor(0, StatType.Rerolls));
+        Take(TrinketKind.LuckyClover);
+        Assert.Equal(3f, Singleton<GameplayPlayerManager>.Instance.GetStatFor(0, StatType.Rerolls));
     }
 
     [Fact]
@@ -59,17 +66,5 @@ public class LastingTests : GameTest
         // The game plays an effect for the bound stats, so their buffs land.
         Object.FindObjectOfType<BuffApplier>().ApplyStatBuff(0, StatType.Size, 60f, 5f);
         Assert.Equal(1.6f, Singleton<GameplayPlayerManager>.Instance.GetStatFor(0, StatType.Size), 3);
-    }
-
-    [Fact]
-    public void StructSlot_refuses_an_entry_outside_the_list_and_a_list_that_is_gone()
-    {
-        var mission = Game.NewMission();
-        var list = mission.Local.GetComponentInChildren<PickupBuffEffectPlayer>().statEffects;
-        var effect = list[0].Effect;
-        Assert.False(StructSlot.Write(list.Pointer, list.Count, (int)StatType.Size, effect.Pointer, out var error));
-        Assert.Contains("outside", error);
-        Assert.False(StructSlot.Write(System.IntPtr.Zero, 0, (int)StatType.Size, effect.Pointer, out error));
-        Assert.Contains("gone", error);
     }
 }

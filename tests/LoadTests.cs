@@ -40,8 +40,9 @@ public class LoadTests : GameTest
         Paths.BepInExRootPath = dir;
         try
         {
-            // The game quits: the runner writes the clean exit, and the next start says nothing.
+            // The game quits mid-session: only the runner's clean exit keeps the next start quiet.
             ModLog.Init(new ManualLogSource("test"));
+            ModLog.Step("Load: done");
             Frames.Quit();
             ModLog.Init(new ManualLogSource("test"));
             Assert.Null(ModLog.PreviousCrashStep);

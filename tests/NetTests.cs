@@ -56,21 +56,40 @@ public class NetTests : GameTest
     }
 
     [Fact]
-    public void The_host_applies_its_own_message_once()
+    public void The_host_tells_a_connected_client_that_its_wizard_took_a_trinket_and_got_the_buff()
     {
+        var free = new TcpListener(IPAddress.Loopback, 0);
+        free.Start();
+        var port = ((IPEndPoint)free.LocalEndpoint).Port;
+        free.Stop();
         var manager = new GameObject("NetworkManager").AddComponent<NetworkManager>();
         Object.DontDestroyOnLoad(manager);
         try
         {
-            manager.StartHost(0);
-            Game.NewMission();
-            var heard = 0;
-            System.Action<TrinketMessage> count = _ => heard++;
-            Net.Received += count;
-            Net.SendToAll(OneOrb(43));
-            manager.CustomMessagingManager.Receive(0, Net.MessageName, Wire(OneOrb(43)));
-            Net.Received -= count;
-            Assert.Equal(1, heard);
+            manager.StartHost(port);
+            // Client 1's end of the connection, read as it comes off the wire.
+            using var client = new TcpClient();
+            client.Connect(IPAddress.Loopback, port);
+            client.ReceiveTimeout = 5000;
+            var wire = new System.IO.BinaryReader(client.GetStream());
+            Assert.Equal(1UL, wire.ReadUInt64());
+            var mission = Game.NewMission();
+            HostDirector.Spawn(new Vector3(10f, 0f, 0f), TrinketKind.HasteRune, "test");
+            mission.AddWizard(1, new Vector3(10f, 0f, 0f));
+            Game.Run(1.1f);
+
+            TrinketMessage taken = null, buff = null;
+            while (buff == null)
+            {
+                Assert.Equal(Net.MessageName, wire.ReadString());
+                using var reader = new FastBufferReader(wire.ReadBytes(wire.ReadInt32()), Allocator.Temp);
+                reader.ReadValueSafe(out string payload);
+                var message = Messages.Decode(payload);
+                if (message.Type == MessageType.Taken) taken = message;
+                if (message.Type == MessageType.Buff) buff = message;
+            }
+            Assert.Equal((1UL, TrinketKind.HasteRune), (taken.Client, taken.Kind));
+            Assert.Equal((1UL, TrinketKind.HasteRune), (buff.Client, buff.Kind));
         }
         finally
         {

@@ -92,7 +92,7 @@ public class ViewTests : GameTest
         Game.NewMission();
         Game.Run(3f);
         Assert.Equal(1.2f * 0.75f, PickupScale.Size, 3);
-        Assert.Equal(90f, PickupScale.SpinSpeed, 0);
+        Assert.Equal(60f, PickupScale.SpinSpeed, 0);
     }
 
     [Fact]

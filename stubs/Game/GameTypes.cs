@@ -163,7 +163,7 @@ public class BuffApplier : MonoBehaviour
 public class HealthPickup : MonoBehaviour
 {
     public Transform model;
-    public float spinDegrees = 90f;
+    public float spinDegrees = 60f;
 
     public void Update()
     {
