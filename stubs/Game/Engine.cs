@@ -11,7 +11,7 @@ using Il2CppInterop.Runtime.InteropTypes.Arrays;
 namespace UnityEngine
 {
     [Flags]
-    public enum HideFlags { None = 0, HideInHierarchy = 1, HideInInspector = 2, DontSaveInEditor = 4, NotEditable = 8, DontSaveInBuild = 16, DontUnloadUnusedAsset = 32, DontSave = 52, HideAndDontSave = 61 }
+    public enum HideFlags { DontUnloadUnusedAsset = 32, HideAndDontSave = 61 }
 
     public class Object : Il2CppSystem.Object
     {
@@ -100,8 +100,6 @@ namespace UnityEngine
 
         /// <summary>A root that the scene's end leaves alone (DontDestroyOnLoad).</summary>
         internal bool KeptAcrossScenes;
-
-        public GameObject() : this("New Game Object") { }
 
         public GameObject(string name)
         {
@@ -322,7 +320,6 @@ namespace UnityEngine
         public Vector3 eulerAngles => rotation.eulerAngles;
         public Vector3 forward => rotation * Vector3.forward;
         public Vector3 right => rotation * Vector3.right;
-        public Vector3 up => rotation * Vector3.up;
 
         public Vector3 TransformPoint(Vector3 p)
         {
@@ -338,8 +335,6 @@ namespace UnityEngine
         }
 
         public Vector3 InverseTransformDirection(Vector3 d) => Quaternion.Inverse(rotation) * d;
-
-        public void SetParent(Transform newParent) => SetParent(newParent, true);
 
         public void SetParent(Transform newParent, bool worldPositionStays)
         {
@@ -380,8 +375,6 @@ namespace UnityEngine
             old.Children.Clear();
             if (p != null) { p.Children[p.Children.IndexOf(old)] = this; _parent = p; }
         }
-
-        internal override Component CloneFor(GameObject owner) => owner.transform;
     }
 
     public class Camera : Behaviour
@@ -463,8 +456,4 @@ namespace UnityEngine
                 Object.Destroy(go);
         }
     }
-}
-
-namespace UnityEngine.SceneManagement
-{
 }

@@ -13,7 +13,7 @@ using UnityEngine.UI;
 
 public enum StatType { MaxHealth, MovementSpeed, FireRate, Size, XPGain, Rerolls, MoveSpeedModifier, CriticalChance }
 
-public enum EnemyType { Skeleton, Bat, Slime, Golem, Wraith, Ogre }
+public enum EnemyType { Skeleton, Golem = 3, Wraith, Ogre }
 
 /// <summary>The one live instance of a game manager.</summary>
 public class Singleton<T> : MonoBehaviour where T : Singleton<T>
@@ -212,7 +212,6 @@ public class EliteEnemyConfiguration : Il2CppSystem.Object
     public class WeightedEnemy : Il2CppSystem.Object
     {
         public EnemyType Enemy;
-        public float Weight = 1f;
     }
 }
 

@@ -10,16 +10,16 @@ using Il2CppInterop.Runtime.InteropTypes.Arrays;
 
 namespace UnityEngine.Rendering
 {
-    public enum ShadowCastingMode { Off, On, TwoSided, ShadowsOnly }
-    public enum IndexFormat { UInt16, UInt32 }
+    public enum ShadowCastingMode { Off, On }
+    public enum IndexFormat { UInt32 = 1 }
 }
 
 namespace UnityEngine
 {
-    public enum TextureFormat { Alpha8 = 1, RGB24 = 3, RGBA32 = 4, ARGB32 = 5 }
-    public enum TextureWrapMode { Repeat, Clamp, Mirror, MirrorOnce }
-    public enum FilterMode { Point, Bilinear, Trilinear }
-    public enum RenderTextureFormat { ARGB32 = 0, Default = 7 }
+    public enum TextureFormat { RGB24 = 3, RGBA32 = 4 }
+    public enum TextureWrapMode { Clamp = 1 }
+    public enum FilterMode { Bilinear = 1 }
+    public enum RenderTextureFormat { ARGB32 = 0 }
 
     public class Shader : Object
     {
@@ -79,11 +79,9 @@ namespace UnityEngine
         public void SetColor(int id, Color c) { if (HasProperty(id)) _colors[id] = c; }
         public void SetColor(string name, Color c) => SetColor(Shader.PropertyToID(name), c);
         public Color GetColor(int id) => _colors.TryGetValue(id, out var c) ? c : Color.white;
-        public Color GetColor(string name) => GetColor(Shader.PropertyToID(name));
         public void SetTexture(int id, Texture t) { if (HasProperty(id)) _textures[id] = t; }
         public void SetTexture(string name, Texture t) => SetTexture(Shader.PropertyToID(name), t);
         public Texture GetTexture(int id) => _textures.TryGetValue(id, out var t) ? t : null;
-        public Texture GetTexture(string name) => GetTexture(Shader.PropertyToID(name));
     }
 
     public class Texture : Object
@@ -127,13 +125,10 @@ namespace UnityEngine
         }
 
         public void Apply() { }
-        public void Apply(bool updateMipmaps) { }
     }
 
     public class RenderTexture : Texture
     {
-        private static readonly List<RenderTexture> Pool = new();
-
         public RenderTexture(int width, int height, int depth, RenderTextureFormat format) { Resize(width, height); }
 
         public static RenderTexture active { get; set; }
@@ -203,11 +198,10 @@ namespace UnityEngine
     {
         public Texture2D texture { get; private set; }
         public Rect rect { get; private set; }
-        public Vector2 pivot { get; private set; }
         public float pixelsPerUnit { get; private set; }
 
         public static Sprite Create(Texture2D texture, Rect rect, Vector2 pivot, float pixelsPerUnit) =>
-            new Sprite { texture = texture, rect = rect, pivot = pivot, pixelsPerUnit = pixelsPerUnit };
+            new Sprite { texture = texture, rect = rect, pixelsPerUnit = pixelsPerUnit };
     }
 
     public class Mesh : Object

@@ -91,7 +91,6 @@ namespace Il2CppInterop.Runtime.InteropTypes.Arrays
         protected Il2CppArrayBase(T[] items) { Items = items; }
 
         public int Length => Items.Length;
-        public int Count => Items.Length;
 
         public T this[int index]
         {
@@ -115,7 +114,6 @@ namespace Il2CppInterop.Runtime.InteropTypes.Arrays
 
     public class Il2CppReferenceArray<T> : Il2CppArrayBase<T> where T : Il2CppObjectBase
     {
-        public Il2CppReferenceArray(long size) : base(new T[size]) { }
         public Il2CppReferenceArray(T[] items) : base((T[])items.Clone()) { }
 
         public static implicit operator Il2CppReferenceArray<T>(T[] array) => array == null ? null : new Il2CppReferenceArray<T>(array);
@@ -134,7 +132,6 @@ namespace Il2CppSystem
     public class ValueType : Object
     {
         public ValueType() { }
-        public ValueType(IntPtr pointer) : base(pointer) { }
     }
 
     public class Type : Object

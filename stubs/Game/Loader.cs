@@ -14,10 +14,9 @@ namespace BepInEx
     [AttributeUsage(AttributeTargets.Class)]
     public class BepInPlugin : Attribute
     {
-        public BepInPlugin(string guid, string name, string version) { GUID = guid; Name = name; Version = version; }
+        public BepInPlugin(string guid, string name, string version) { GUID = guid; Name = name; }
         public string GUID { get; }
         public string Name { get; }
-        public string Version { get; }
     }
 
     [AttributeUsage(AttributeTargets.Class, AllowMultiple = true)]
@@ -169,7 +168,6 @@ namespace BepInEx.Configuration
         {
             ConfigFilePath = configPath;
             Reload();
-            if (saveOnInit) Save();
         }
 
         public string ConfigFilePath { get; }

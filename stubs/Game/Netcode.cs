@@ -13,22 +13,20 @@ using UnityEngine;
 
 namespace Unity.Collections
 {
-    public enum Allocator { Invalid, None, Temp, TempJob, Persistent }
+    public enum Allocator { Temp = 2 }
 }
 
 namespace Unity.Netcode
 {
     using Unity.Collections;
 
-    public enum NetworkDelivery { Unreliable, UnreliableSequenced, Reliable, ReliableSequenced, ReliableFragmentedSequenced }
+    public enum NetworkDelivery { ReliableSequenced = 3 }
 
     public struct FastBufferWriter : IDisposable
     {
         private MemoryStream _stream;
 
         public FastBufferWriter(int size, Allocator allocator, int maxSize = -1) { _stream = new MemoryStream(size); }
-
-        public int Length => (int)_stream.Length;
 
         /// <summary>The length in characters, then the characters: one byte each, or two.</summary>
         public void WriteValueSafe(string s, bool oneByteChars = false)
@@ -60,10 +58,7 @@ namespace Unity.Netcode
         public void Dispose() => _reader?.Dispose();
     }
 
-    public class NetworkObject : MonoBehaviour
-    {
-        public ulong OwnerClientId { get; set; }
-    }
+    public class NetworkObject : MonoBehaviour { }
 
     public class NetworkBehaviour : MonoBehaviour
     {

@@ -10,10 +10,10 @@ namespace UnityEngine
 {
     public enum ParticleSystemStopBehavior { StopEmittingAndClear, StopEmitting }
     public enum ParticleSystemGradientMode { Color, Gradient, TwoColors, TwoGradients, RandomColor }
-    public enum ParticleSystemCurveMode { Constant, Curve, TwoCurves, TwoConstants }
-    public enum ParticleSystemRenderMode { Billboard, Stretch, HorizontalBillboard, VerticalBillboard, Mesh, None }
-    public enum ParticleSystemSimulationSpace { Local, World, Custom }
-    public enum GradientMode { Blend, Fixed, PerceptualBlend }
+    public enum ParticleSystemCurveMode { Constant }
+    public enum ParticleSystemRenderMode { Billboard, Mesh = 4 }
+    public enum ParticleSystemSimulationSpace { Local }
+    public enum GradientMode { }
 
     public struct GradientColorKey
     {
@@ -130,7 +130,6 @@ namespace UnityEngine
             public ParticleSystemCurveMode mode;
             public float constantMin, constantMax;
             public MinMaxCurve(float constant) { mode = ParticleSystemCurveMode.Constant; constantMin = constantMax = constant; }
-            public MinMaxCurve(float min, float max) { mode = ParticleSystemCurveMode.TwoConstants; constantMin = min; constantMax = max; }
             public float constant { get => constantMax; set => constantMin = constantMax = value; }
             public static implicit operator MinMaxCurve(float constant) => new MinMaxCurve(constant);
         }
@@ -141,8 +140,6 @@ namespace UnityEngine
             public Color color, colorMin, colorMax;
             public Gradient gradient, gradientMin, gradientMax;
             public MinMaxGradient(Color color) : this() { mode = ParticleSystemGradientMode.Color; this.color = colorMin = colorMax = color; }
-            public MinMaxGradient(Color min, Color max) : this() { mode = ParticleSystemGradientMode.TwoColors; colorMin = min; colorMax = max; color = max; }
-            public MinMaxGradient(Gradient gradient) : this() { mode = ParticleSystemGradientMode.Gradient; this.gradient = gradient; color = Color.white; }
             public static implicit operator MinMaxGradient(Color color) => new MinMaxGradient(color);
         }
 

@@ -84,8 +84,6 @@ namespace UnityEngine
     [RequireComponent(typeof(RectTransform))]
     public class Canvas : Behaviour
     {
-        private float _scaleFactor = 1f;
-
         public RenderMode renderMode { get; set; }
         public int sortingOrder { get; set; }
         public Camera worldCamera { get; set; }
@@ -96,9 +94,8 @@ namespace UnityEngine
             get
             {
                 var scaler = gameObject?.GetComponent<UI.CanvasScaler>();
-                return scaler != null && scaler.enabled ? scaler.Factor() : _scaleFactor;
+                return scaler != null && scaler.enabled ? scaler.Factor() : 1f;
             }
-            set => _scaleFactor = value;
         }
 
         public Canvas rootCanvas
@@ -138,7 +135,7 @@ namespace UnityEngine.UI
 {
     public class CanvasScaler : Behaviour
     {
-        public enum ScaleMode { ConstantPixelSize, ScaleWithScreenSize, ConstantPhysicalSize }
+        public enum ScaleMode { ScaleWithScreenSize = 1 }
 
         public ScaleMode uiScaleMode { get; set; }
         public Vector2 referenceResolution { get; set; } = new Vector2(800f, 600f);
@@ -183,9 +180,9 @@ namespace UnityEngine.UI
 
     public class Image : MaskableGraphic
     {
-        public enum Type { Simple, Sliced, Tiled, Filled }
-        public enum FillMethod { Horizontal, Vertical, Radial90, Radial180, Radial360 }
-        public enum Origin360 { Bottom, Right, Top, Left }
+        public enum Type { Filled = 3 }
+        public enum FillMethod { Radial360 = 4 }
+        public enum Origin360 { Top = 2 }
 
         public Sprite sprite { get; set; }
         public Type type { get; set; }
@@ -201,9 +198,9 @@ namespace TMPro
 {
     using UnityEngine;
 
-    public enum TextAlignmentOptions { TopLeft = 257, Top = 258, Left = 513, Center = 514, Right = 516, BottomLeft = 1025, Bottom = 1026 }
-    public enum TextWrappingModes { NoWrap, Normal, PreserveWhitespace, PreserveWhitespaceNoWrap }
-    public enum TextOverflowModes { Overflow, Ellipsis, Masking, Truncate, ScrollRect, Page, Linked }
+    public enum TextAlignmentOptions { TopLeft = 257, Center = 514 }
+    public enum TextWrappingModes { NoWrap, Normal }
+    public enum TextOverflowModes { Overflow }
 
     public class TMP_FontAsset : Object
     {
