@@ -625,18 +625,16 @@ internal static class TestHotkeys
         if (_shot == null) return;
         if (Time.frameCount < _readFrame) return;     // the capture has to land first
         var prev = RenderTexture.active;
+        Texture2D? tex = null;
         try
         {
             RenderTexture.active = _shot;
             // ReadPixels reads from RenderTexture.active, which is why it is switched to the
             // capture and put back afterwards.
-            var tex = new Texture2D(_shot.width, _shot.height, TextureFormat.RGB24, false);
+            tex = new Texture2D(_shot.width, _shot.height, TextureFormat.RGB24, false);
             tex.ReadPixels(new Rect(0, 0, _shot.width, _shot.height), 0, 0);
             tex.Apply();
             File.WriteAllBytes(_shotFile, ImageConversion.EncodeToPNG(tex));
-            // Both the texture and the render texture are destroyed, so each capture frees what it
-            // allocated.
-            UnityEngine.Object.Destroy(tex);
             ModLog.Info("Debug capture -> " + _shotFile + " (may be upside down on DirectX).");
         }
         catch (Exception e)
@@ -645,7 +643,10 @@ internal static class TestHotkeys
         }
         finally
         {
+            // Both the texture and the render texture are destroyed, saved or not, so each capture
+            // frees what it allocated.
             RenderTexture.active = prev;
+            if (tex != null) UnityEngine.Object.Destroy(tex);
             Drop();
         }
     }

@@ -328,10 +328,9 @@ internal static class HudPlacer
                 var r = new Rect(x, dd, rowW, rowH);
                 var hit = FirstHit(r);
                 if (hit == null) return Report(r, tipSide ? "above the bar, right end" : "above the bar, left end");
-                // On the right end the next try starts a gap right of the hit's right edge; on the
-                // left end the row's right side lands a gap left of the hit's left edge. The
-                // bounds check above then ends the pass.
-                x = tipSide ? hit.Value.xMax + g : hit.Value.xMin - g - rowW;
+                // On the right end the row's right side lands a gap left of the hit's left edge; on
+                // the left end the next try starts a gap right of the hit's right edge.
+                x = tipSide ? hit.Value.xMin - g - rowW : hit.Value.xMax + g;
             }
         }
 

@@ -307,9 +307,12 @@ namespace SpellBrigadeTrinkets.Game
                 // _lastDir starts at zero, so the first call with a unit direction always sorts.
                 if (now < _nextSort || (viewDir - _lastDir).sqrMagnitude < TurnSq) return;
                 var frame = Time.frameCount;
-                // _sortFrame is static, so only one sorter across all pickups sorts per frame. The
-                // others return without moving their timers and try again next frame.
-                if (frame == _sortFrame) return;
+                if (frame != _dueFrame) { _dueFrame = frame; _oldestDueBefore = _oldestDue; _oldestDue = float.MaxValue; }
+                // _sortFrame is static, so only one sorter across all pickups sorts per frame, and a
+                // sorter due later than one turned away last frame waits too, so the pickups updated
+                // first cannot take every frame. The others note when they fell due, keep their
+                // timers and try again next frame.
+                if (frame == _sortFrame || _nextSort > _oldestDueBefore) { _oldestDue = Mathf.Min(_oldestDue, _nextSort); return; }
                 _sortFrame = frame;
                 _nextSort = now + SortSeconds;
                 _lastDir = viewDir;
@@ -333,6 +336,11 @@ namespace SpellBrigadeTrinkets.Game
             }
 
             private static int _sortFrame = -1;
+
+            /// <summary>The earliest due time among the sorters turned away in frame <see cref="_dueFrame"/>, and the
+            /// same for the frame before it.</summary>
+            private static float _oldestDue = float.MaxValue, _oldestDueBefore = float.MaxValue;
+            private static int _dueFrame = -1;
         }
     }
 }

@@ -446,25 +446,31 @@ internal static class PickupFx
     {
         // An existing file is kept, so each texture is written once.
         if (System.IO.File.Exists(file)) return;
+        RenderTexture old = RenderTexture.active;
+        RenderTexture? rt = null;
+        Texture2D? copy = null;
         try
         {
             // Larger textures are scaled by the Blit to at most 1024 per side.
             int w = Mathf.Min(tex.width, 1024);
             int h = Mathf.Min(tex.height, 1024);
-            var rt = RenderTexture.GetTemporary(w, h, 0, RenderTextureFormat.ARGB32);
+            rt = RenderTexture.GetTemporary(w, h, 0, RenderTextureFormat.ARGB32);
             Graphics.Blit(tex, rt);
-            RenderTexture old = RenderTexture.active;
             RenderTexture.active = rt;
-            var copy = new Texture2D(w, h, TextureFormat.RGBA32, false);
+            copy = new Texture2D(w, h, TextureFormat.RGBA32, false);
             copy.ReadPixels(new Rect(0, 0, w, h), 0, 0);
             copy.Apply();
-            // The previous active target is restored before the temporary texture is released.
-            RenderTexture.active = old;
-            RenderTexture.ReleaseTemporary(rt);
             System.IO.File.WriteAllBytes(file, (byte[])ImageConversion.EncodeToPNG(copy));
-            Object.Destroy(copy);
         }
         catch (Exception e) { ModLog.WarnOnce("fx-tex-" + tex.name, $"Could not save texture '{tex.name}': {e.GetBaseException().Message}"); }
+        finally
+        {
+            // The previous active target is restored before the temporary texture is released,
+            // and both go whether or not the file was written.
+            RenderTexture.active = old;
+            if (rt != null) RenderTexture.ReleaseTemporary(rt);
+            if (copy != null) Object.Destroy(copy);
+        }
     }
 
     private sealed class Live
