@@ -172,7 +172,7 @@ void State()
     foreach (var b in ClientView.Buffs)
         Console.WriteLine(string.Format(inv, "  buff: wizard {0} {1}, {2:0.0} s left of {3:0.0}", b.Client, Name(b.Kind), b.End - Time.time, b.Full));
     foreach (var c in BuffHud.Counters())
-        Console.WriteLine(string.Format(inv, "  hud badge: {0} shows {1} ({2:0.0} s left)", Name(c.Shown), c.Text, c.Left));
+        Console.WriteLine(string.Format(inv, "  hud badge: {0} shows {1} ({2:0.0} s left)", Name(c.Kind), c.Text, c.Left));
     Console.WriteLine($"hud: bar {R(HudPlacer.Bar)}, row {R(HudPlacer.LastRow)}, banner {(BuffHud.BannerShown ? "shown" : "hidden")}");
     var manager = Singleton<GameplayPlayerManager>.Instance;
     if (mission != null && manager != null)

@@ -73,7 +73,7 @@ public class ViewTests : GameTest
         Assert.Equal(2, Under("SpellBrigadeTrinkets.Glows", "WizardGlow").Count);
         Assert.True(BuffHud.BannerShown);
         var badge = Assert.Single(BuffHud.Counters());
-        Assert.Equal((TrinketKind.SwiftFeather, "14"), (badge.Shown, badge.Text));
+        Assert.Equal((TrinketKind.SwiftFeather, "14"), (badge.Kind, badge.Text));
         Assert.True(HudPlacer.LastRow.Value.xMin >= HudPlacer.Bar.Value.xMax);
         Assert.Equal(HudPlacer.Bar.Value.center.y, HudPlacer.LastRow.Value.center.y, HudPlacer.Bar.Value.height);
         Assert.Null(HudPlacer.Overlapping(HudPlacer.LastRow.Value));
@@ -144,7 +144,7 @@ public class ViewTests : GameTest
         Game.Run(1f);
         Assert.Equal(4f, TrinketsBuffApi.SecondsLeft("other"), 1);
         var badge = Assert.Single(BuffHud.Counters());
-        Assert.True((int)badge.Shown >= 100);
+        Assert.True((int)badge.Kind >= 100);
         TrinketsBuffApi.HideBuff("other");
         Game.Run(0.1f);
         Assert.Equal(0f, TrinketsBuffApi.SecondsLeft("other"));

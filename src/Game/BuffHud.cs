@@ -86,7 +86,7 @@ namespace SpellBrigadeTrinkets.Game
 		}
 
 		/// <summary>Tests: what the badges would show: kind, label, seconds left.</summary>
-		public static List<(TrinketKind Shown, string Text, float Left)> Counters()
+		public static List<(TrinketKind Kind, string Text, float Left)> Counters()
 		{
 			List<(TrinketKind, string, float)> all = new List<(TrinketKind, string, float)>();
 			float now = Time.time;
@@ -246,10 +246,10 @@ namespace SpellBrigadeTrinkets.Game
 			float renderScale = f * scale;
 			// At least one badge wide, so a banner-only row still gets a footprint. For example,
 			// 220 units at f=0.75 and scale 1 is 165px.
-			float texature = Math.Max(width, IconSize) * renderScale;
+			float footprint = Math.Max(width, IconSize) * renderScale;
 			float band = IconSize * renderScale;
 			// Pixels back to canvas units.
-			Vector2 target = HudPlacer.Place(texature, band, renderScale) / f;
+			Vector2 target = HudPlacer.Place(footprint, band, renderScale) / f;
 			if (!_placed || Mine.Count == 0)
 			{
 				// First placement, or nothing shown: jump straight there.

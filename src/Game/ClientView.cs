@@ -97,10 +97,10 @@ namespace SpellBrigadeTrinkets.Game
 					// Burst is the fallback when PickupFx doesn't play anything.
 					if (!PickupFx.Play(m.Client, m.Kind, Time.time)) OrbRenderer.Burst(m.OrbId, m.Kind);
 					Timing.End("view/pickup-fx", fx, Time.unscaledTime);
-					TrinketDef label = Trinkets.Of(m.Kind);
+					TrinketDef def = Trinkets.Of(m.Kind);
 					if (m.Client == me ||
-						label.Target == TrinketTarget.Team)
-						Banners.Enqueue((m.Kind, label.Name + "  " + TrinketRules.EffectLine(label, ModConfig.Tuning(m.Kind))));
+						def.Target == TrinketTarget.Team)
+						Banners.Enqueue((m.Kind, def.Name + "  " + TrinketRules.EffectLine(def, ModConfig.Tuning(m.Kind))));
 					// My own pickup: let the test hotkeys take a shot of it shortly after.
 					if (m.Client == me)
 					{

@@ -179,9 +179,9 @@ internal static class EffectBindings
                     // source's effect when no silent one could be made.
                     var quiet = QuietEffect(fx);
                     if (!StructSlot.Write(list.Pointer, wrote, (int)s,
-                        (quiet ?? source.Effect).Pointer, out var sbErr))
+                        (quiet ?? source.Effect).Pointer, out var error))
                     {
-                        ModLog.Warn($"Could not add the {s} buff effect: {sbErr}.");
+                        ModLog.Warn($"Could not add the {s} buff effect: {error}.");
                         // A failed write puts the next timed pass out of reach; only Now runs the
                         // pass again.
                         _next = now + 1e9f;

@@ -190,7 +190,7 @@ internal static class PickupScale
         // A zero _spin means "not yet known". Once any rate is set, measured or fallback, the
         // watch never runs again.
         if (_probe == null || _spin != 0f) return;
-        bool give_up = false;
+        bool giveUp = false;
         try
         {
             float t = Time.time;
@@ -210,12 +210,12 @@ internal static class PickupScale
                 ModLog.Info(FormattableString.Invariant(
                     $"The game's potion turns {spin:0} degrees a second; trinkets spin at {_spin:0}."));
             }
-            else give_up = true;            // this part does not move
+            else giveUp = true;            // this part does not move
         }
-        catch { give_up = true; }           // the part went with its pickup
+        catch { giveUp = true; }           // the part went with its pickup
         finally
         {
-            if (give_up)
+            if (giveUp)
             {
                 // Dropping the watch lets the next measuring pass start a new one.
                 _probe = null;

@@ -320,12 +320,12 @@ internal static class HudPlacer
             // Pass 0 tries the preferred end and pass 1 the other end.
             bool tipSide = pass == 0 ? !string.Equals(ModConfig.HudSide.Value, "Left", StringComparison.OrdinalIgnoreCase) : string.Equals(ModConfig.HudSide.Value, "Left", StringComparison.OrdinalIgnoreCase);
             // Half a gap above the bar, at the preferred end first, moving inwards past anything in the way.
-            float dd = bar.yMax + g * 0.5f;
+            float y = bar.yMax + g * 0.5f;
             float x = tipSide ? bar.xMax - rowW : bar.xMin;
             for (int i = 0; i < 40; i++)
             {
                 if (x < 4f * px || x + rowW > sw - 4f * px) break;
-                var r = new Rect(x, dd, rowW, rowH);
+                var r = new Rect(x, y, rowW, rowH);
                 var hit = FirstHit(r);
                 if (hit == null) return Report(r, tipSide ? "above the bar, right end" : "above the bar, left end");
                 // On the right end the row's right side lands a gap left of the hit's left edge; on

@@ -314,15 +314,15 @@ internal static class KitSelfTest
             Check(hit == null, hit == null ? "icon row overlaps no other HUD" : $"icon row overlaps '{hit.Value.Name}' {Fmt(hit.Value.Rect)}");
         }
         var first = BuffHud.Counters();
-        Mark("counters: " + string.Join(", ", first.Select(c => $"{c.Shown}={c.Text} ({c.Left:0.0}s left)")));
+        Mark("counters: " + string.Join(", ", first.Select(c => $"{c.Kind}={c.Text} ({c.Left:0.0}s left)")));
         Check(first.Count == 3, $"3 buff icons shown ({first.Count})");
         foreach (var c in first)
         {
             // A counter passes if its number is within 1 of the seconds left rounded up. For
             // example, 4.2 s left gives 5, so "4" to "6" pass. Text that isn't a number gives 99
             // and fails.
-            int wholeSeconds = c.Text != null && int.TryParse(c.Text, out int shown) ? Math.Abs(shown - Mathf.CeilToInt(c.Left)) : 99;
-            Check(wholeSeconds <= 1, $"{c.Shown} counter shows {c.Text} for {c.Left:0.0} s left");
+            int offBy = c.Text != null && int.TryParse(c.Text, out int shown) ? Math.Abs(shown - Mathf.CeilToInt(c.Left)) : 99;
+            Check(offBy <= 1, $"{c.Kind} counter shows {c.Text} for {c.Left:0.0} s left");
         }
         yield return 3f;
         var later = BuffHud.Counters();
@@ -331,9 +331,9 @@ internal static class KitSelfTest
         {
             // A counter missing from the first read comes back as the default with null Text, so
             // it fails the count-down check.
-            var start = first.FirstOrDefault(f => f.Shown == c.Shown);
+            var start = first.FirstOrDefault(f => f.Kind == c.Kind);
             bool counted = start.Text != null && int.TryParse(c.Text, out int now) && int.TryParse(start.Text, out int was) && now < was;
-            Check(counted, $"{c.Shown} counted down {start.Text} -> {c.Text}");
+            Check(counted, $"{c.Kind} counted down {start.Text} -> {c.Text}");
         }
 
         // The public trinkets buff API: another mod's buff takes an icon's place until it's taken away.
@@ -341,8 +341,8 @@ internal static class KitSelfTest
         Check(TrinketsBuffApi.ShowBuff("selftest-api", icon, new Color(1f, .8f, .25f), 6f), "TrinketsBuffApi.ShowBuff accepted a buff");
         yield return 0.6f;
         Capture("buff-api-row");
-        // A Shown value of 100 or more marks the buff added through the API here.
-        var api = BuffHud.Counters().FirstOrDefault(c => (int)c.Shown >= 100);
+        // A kind of 100 or more marks the buff added through the API here.
+        var api = BuffHud.Counters().FirstOrDefault(c => (int)c.Kind >= 100);
         Check(api.Text != null, "the other mod's buff is in the buff row");
         // A 6 s buff read 0.6 s later has 5.4 s left, which rounds up to 6. "5" is also accepted.
         Check(api.Text == "6" || api.Text == "5", "its counter shows " + (api.Text ?? "nothing") + " for about 5.4 s left");
@@ -351,14 +351,14 @@ internal static class KitSelfTest
         Check(clash == null, clash == null ? "the longer row overlaps no other HUD" : $"the longer row overlaps '{clash.Value.Name}'");
         TrinketsBuffApi.HideBuff("selftest-api");
         yield return 0.3f;
-        Check(!BuffHud.Counters().Any(c => (int)c.Shown >= 100), "TrinketsBuffApi.HideBuff removed it");
+        Check(!BuffHud.Counters().Any(c => (int)c.Kind >= 100), "TrinketsBuffApi.HideBuff removed it");
 
         // Before expiry, so the row is still there for the capture and the count-down check.
-        var swift = BuffHud.Counters().FirstOrDefault(c => c.Shown == TrinketKind.SwiftFeather);
+        var swift = BuffHud.Counters().FirstOrDefault(c => c.Kind == TrinketKind.SwiftFeather);
         // Waits until about 1.5 s before Swift Feather runs out, and at least 0.2 s. If no such
         // counter is found, Left is 0 and the wait is 0.2 s.
         yield return Mathf.Max(0.2f, swift.Left - 1.5f);
-        var about = BuffHud.Counters().FirstOrDefault(c => c.Shown == TrinketKind.SwiftFeather);
+        var about = BuffHud.Counters().FirstOrDefault(c => c.Kind == TrinketKind.SwiftFeather);
         Mark(FormattableString.Invariant($"Swift Feather has {about.Left:0.0} s left"));
         Capture("buff-expiring");
     }
