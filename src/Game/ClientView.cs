@@ -39,8 +39,8 @@ namespace SpellBrigadeTrinkets.Game
 		/// Pickup texts to announce, for my own pickups and for ones that affect the
 		/// whole team.
 		/// </summary>
-		public static readonly System.Collections.Generic.Queue<(TrinketKind, string)> Banners =
-			new System.Collections.Generic.Queue<(TrinketKind, string)>();
+		public static readonly Queue<(TrinketKind, string)> Banners =
+			new Queue<(TrinketKind, string)>();
 
 		/// <summary>
 		/// Reused on every snapshot rather than allocated per message.

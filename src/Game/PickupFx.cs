@@ -180,7 +180,7 @@ internal static class PickupFx
         TrinketDef def = Trinkets.Of(kind);
         // Nothing is muted for a trinket with its own effect or with a stat name that does not
         // parse (case-sensitive here).
-        if (def.Effect != default || !Enum.TryParse(def.Stat, out StatType stat)) return null;
+        if (def.Effect != TrinketEffect.TimedStat || !Enum.TryParse(def.Stat, out StatType stat)) return null;
         Il2CppSystem.Collections.Generic.List<PickupBuffEffectPlayer.StatEffectBinding> list = p.statEffects;
         for (int i = 0; i < list.Count; i++)
         {
@@ -460,7 +460,7 @@ internal static class PickupFx
             copy = new Texture2D(w, h, TextureFormat.RGBA32, false);
             copy.ReadPixels(new Rect(0, 0, w, h), 0, 0);
             copy.Apply();
-            System.IO.File.WriteAllBytes(file, (byte[])ImageConversion.EncodeToPNG(copy));
+            System.IO.File.WriteAllBytes(file, ImageConversion.EncodeToPNG(copy));
         }
         catch (Exception e) { ModLog.WarnOnce("fx-tex-" + tex.name, $"Could not save texture '{tex.name}': {e.GetBaseException().Message}"); }
         finally

@@ -140,7 +140,7 @@ namespace SpellBrigadeTrinkets.Game
 
         public void OnApplicationQuit()
         {
-            ModLog.Step("clean exit");
+            ModLog.Step(ModLog.CleanExit);
         }
     }
 
