@@ -109,15 +109,15 @@ public static class TrinketsBuffApi
         float end = UnityEngine.Time.time + seconds;
         foreach (var buff in Shown)
         {
-                if (buff.Key == key)
-                {
-                    buff.Icon = icon;
-                    buff.Color = color;
-                    buff.End = end;
-                    // Full is reset on refresh, so the ring starts full again.
-                    buff.Full = seconds;
-                    return true;
-                }
+            if (buff.Key == key)
+            {
+                buff.Icon = icon;
+                buff.Color = color;
+                buff.End = end;
+                // Full is reset on refresh, so the ring starts full again.
+                buff.Full = seconds;
+                return true;
+            }
         }
         Shown.Add(new ShownBuff { Kind = (Core.TrinketKind)kind, Key = key, Icon = icon, Color = color, End = end, Full = seconds });
         return true;
@@ -131,10 +131,10 @@ public static class TrinketsBuffApi
     {
         foreach (var buff in Shown)
         {
-                if (buff.Key == key)
-                {
-                    return UnityEngine.Mathf.Max(0.0f, buff.End - UnityEngine.Time.time);
-                }
+            if (buff.Key == key)
+            {
+                return UnityEngine.Mathf.Max(0.0f, buff.End - UnityEngine.Time.time);
+            }
         }
         return 0.0f;
     }

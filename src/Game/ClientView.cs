@@ -88,7 +88,8 @@ namespace SpellBrigadeTrinkets.Game
 					{
 						if (!Keep.Contains(id)) Drop.Add(id);
 					}
-					foreach (int id in Drop) Orbs.Remove(id); break;
+					foreach (int id in Drop) Orbs.Remove(id);
+					break;
 				}
 				case MessageType.Taken:
 				{

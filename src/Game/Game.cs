@@ -147,7 +147,7 @@ internal static class PickupScale
             if (_probe == null && _spin == 0f) StartSpinProbe(comp.transform, renderers, main, parts);
             var bounds = parts[main].bounds;
             float longest = Longest(bounds);
-                LogParts(what, parts, longest);
+            LogParts(what, parts, longest);
             // Too small or too large to be a pickup: not a measurement.
             if (longest < 0.05f || longest > 2f) continue;
             // Every accepted measure counts toward Samples, whether or not it is larger.
@@ -519,12 +519,12 @@ internal static class Sounds
         }
         else
         {
-        foreach (var o in Resources.FindObjectsOfTypeAll(Il2CppType.Of<HealthPickupSoundPlayer>()))
-        {
-            var p = o?.TryCast<HealthPickupSoundPlayer>();
-            if (p == null) continue;
-            return Take(p.spawnSound, "health potion");
-        }
+            foreach (var o in Resources.FindObjectsOfTypeAll(Il2CppType.Of<HealthPickupSoundPlayer>()))
+            {
+                var p = o?.TryCast<HealthPickupSoundPlayer>();
+                if (p == null) continue;
+                return Take(p.spawnSound, "health potion");
+            }
         }
         ModLog.Info("No '" + want + "' sound player loaded yet; trying again for the trinket spawn sound later.");
         return false;

@@ -226,31 +226,34 @@ internal static class HudPlacer
             if (full) _candidates.Clear();
             int itemFails = 0;
             foreach (var g in set)
-                {try {
-                if (g == null || g.WasCollected || !g.isActiveAndEnabled) continue;
-                var c = g.canvas;
-                if (c == null) continue;
-                var rc = c.rootCanvas;
-                // The row's own canvas is skipped so the row never dodges itself.
-                if (rc == null || rc.Pointer == ownCanvas || !rc.isActiveAndEnabled) continue;
-                if (rc.renderMode == RenderMode.WorldSpace) continue;
+            {
+                try
+                {
+                    if (g == null || g.WasCollected || !g.isActiveAndEnabled) continue;
+                    var c = g.canvas;
+                    if (c == null) continue;
+                    var rc = c.rootCanvas;
+                    // The row's own canvas is skipped so the row never dodges itself.
+                    if (rc == null || rc.Pointer == ownCanvas || !rc.isActiveAndEnabled) continue;
+                    if (rc.renderMode == RenderMode.WorldSpace) continue;
 
-                var bb = ScreenBox(g.rectTransform);
-                if (bb == null) continue;
-                var r = bb.Value;
-                if (r.width < 4 || r.height < 4) continue;
-                if (r.xMax < 0 || r.yMax < 0 || r.xMin > sw || r.yMin > sh) continue;
-                // Only the lower half of the screen matters.
-                if (r.yMin > sh * 0.5f) continue;
-                // On a 1920x1080 screen, anything wider than 768 or taller than 432 pixels is
-                // never counted as in the way.
-                if (r.width > sw * 0.4f || r.height > sh * 0.4f) continue;
-                // Before the visibility check: a piece that is see-through now may show later.
-                if (full) _candidates.Add(g);
-                if (!Visible(g)) continue;
-                Boxes.Add(new Box { R = r, Name = g.gameObject.name });
-                } catch (Exception ex) { if (itemFails++ == 0) ModLog.WarnOnce("hud-scan-item", $"One HUD piece could not be measured ({ex.GetType().Name}: {ex.Message}); skipped."); }
+                    var bb = ScreenBox(g.rectTransform);
+                    if (bb == null) continue;
+                    var r = bb.Value;
+                    if (r.width < 4 || r.height < 4) continue;
+                    if (r.xMax < 0 || r.yMax < 0 || r.xMin > sw || r.yMin > sh) continue;
+                    // Only the lower half of the screen matters.
+                    if (r.yMin > sh * 0.5f) continue;
+                    // On a 1920x1080 screen, anything wider than 768 or taller than 432 pixels is
+                    // never counted as in the way.
+                    if (r.width > sw * 0.4f || r.height > sh * 0.4f) continue;
+                    // Before the visibility check: a piece that is see-through now may show later.
+                    if (full) _candidates.Add(g);
+                    if (!Visible(g)) continue;
+                    Boxes.Add(new Box { R = r, Name = g.gameObject.name });
                 }
+                catch (Exception ex) { if (itemFails++ == 0) ModLog.WarnOnce("hud-scan-item", $"One HUD piece could not be measured ({ex.GetType().Name}: {ex.Message}); skipped."); }
+            }
             // The full list is dropped after use, so only the candidates stay referenced between
             // scans.
             if (full) _graphics.Clear();
